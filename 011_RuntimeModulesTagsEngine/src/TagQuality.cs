@@ -1,0 +1,9 @@
+namespace Runtime.Modules.TagsEngine
+{
+    public enum TagQuality
+    {
+        Good,
+        Bad,
+        Uncertain
+    }
+}
