@@ -50,6 +50,14 @@ namespace Runtime.Modules.ExecutionEngine
             _started.Clear();
         }
 
+        /// <summary>Stops the started modules and forgets every registration.</summary>
+        public void Clear()
+        {
+            StopAll();
+            _modules.Clear();
+            _configs.Clear();
+        }
+
         public List<ModuleBase> GetStartOrder()
         {
             var order = new List<ModuleBase>();

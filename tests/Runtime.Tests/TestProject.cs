@@ -32,7 +32,7 @@ public sealed class TestProject : IDisposable
 
     public void Dispose()
     {
-        ExecutionEngine.Instance.ModuleManager.StopAll();
+        ExecutionEngine.Instance.ModuleManager.Clear();
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
 }
