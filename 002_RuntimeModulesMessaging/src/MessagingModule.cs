@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using Runtime.Modules.ExecutionEngine;
@@ -138,7 +137,7 @@ namespace Runtime.Modules.Messaging
 
             try
             {
-                var factory = new MqttFactory();
+                var factory = new MqttClientFactory();
                 _mqttClient = factory.CreateMqttClient();
 
                 // The N format gives 32 hex digits without hyphens, so each start without a
