@@ -181,7 +181,7 @@ namespace Runtime.Modules.HistorianClient
         /// In local mode the query goes to the local store. In remote mode any HTTP, parse or
         /// network failure gives an empty list instead of an exception.
         /// </summary>
-        public IReadOnlyList<(DateTime TimestampUtc, object? Value, int Quality)> QueryTagValues(
+        public IReadOnlyList<(DateTime Timestamp, object? Value, int Quality)> QueryTagValues(
             string tagName,
             long startTimeMs,
             long endTimeMs,
@@ -251,12 +251,12 @@ namespace Runtime.Modules.HistorianClient
                 Value: value,
                 Quality: (int)quality,
                 TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                SourceModule: "runtime",
-                EventId: Guid.NewGuid().ToString("N"),
+                Source: "runtime",
+                SampleId: Guid.NewGuid().ToString("N"),
                 SourceType: sourceLink?.SourceType,
                 SourceName: sourceLink?.SourceName,
-                SourceKey: sourceLink?.TagKey ?? tagName,
-                SourceAlias: sourceLink?.TagAlias ?? tagName
+                TagKey: sourceLink?.TagKey ?? tagName,
+                TagAlias: sourceLink?.TagAlias ?? tagName
             );
             if (!IsLocalMode)
             {
