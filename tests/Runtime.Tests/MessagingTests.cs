@@ -1,9 +1,7 @@
 using System.Diagnostics;
-using System.Net;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using MQTTnet;
-using MQTTnet.Server;
 using Runtime.Modules.Messaging;
 using Runtime.Modules.TagsEngine;
 using Xunit;
@@ -34,11 +32,7 @@ public class MessagingTests
         var tm = new TagManager();
         tm.LoadFromFile(Path.Combine(project.Path, "EngineTags.json"));
         int port = TestProject.FreePort();
-        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
-            .WithDefaultEndpoint().WithDefaultEndpointPort(port)
-            .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
-            .WithDefaultEndpointBoundIPV6Address(IPAddress.IPv6Loopback).Build());
-        await broker.StartAsync();
+        using var broker = await TestProject.StartBroker(port);
         using var subscriber = new MqttClientFactory().CreateMqttClient();
         var received = Channel.CreateUnbounded<(string, string)>();
         subscriber.ApplicationMessageReceivedAsync += e =>

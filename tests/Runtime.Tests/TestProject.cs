@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using MQTTnet.Server;
 using Runtime.Modules.ExecutionEngine;
 using Xunit;
 
@@ -28,6 +29,17 @@ public sealed class TestProject : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
+    }
+
+    /// <summary>An MQTT broker on localhost at the given port, for the modules that publish.</summary>
+    public static async Task<MqttServer> StartBroker(int port)
+    {
+        var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
+            .WithDefaultEndpoint().WithDefaultEndpointPort(port)
+            .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
+            .WithDefaultEndpointBoundIPV6Address(IPAddress.IPv6Loopback).Build());
+        await broker.StartAsync();
+        return broker;
     }
 
     public void Dispose()
