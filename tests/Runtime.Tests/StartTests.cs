@@ -38,5 +38,10 @@ public class StartTests
         Assert.Equal(("Level", 3.5), (level!["name"]!.GetValue<string>(), level["value"]!.GetValue<double>()));
         Assert.True(Services.Get<TagManager>()!.HasTag("Level"));
         Assert.True(File.Exists(Path.Combine(project.Path, "database", "historian.db")));
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var recorded = Services.Get<IHistorianQuery>()!.QueryTagValues("Level", now - 60_000, now + 60_000);
+        for (int i = 0; i < 100 && recorded.Count == 0; i++, await Task.Delay(20))
+            recorded = Services.Get<IHistorianQuery>()!.QueryTagValues("Level", now - 60_000, now + 60_000);
+        Assert.Equal(3.5, Assert.Single(recorded).Value);
     }
 }

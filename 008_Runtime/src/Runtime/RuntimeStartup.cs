@@ -39,11 +39,11 @@ public static class RuntimeStartup
         modules.Register(tags);
         modules.Register(new SchedulerModule());
         modules.Register(new MLEngineModule());
-        modules.Register(new ScanCycleCoordinator());
         modules.Register(gateway, communications);
         modules.Register(messaging, communications);
         modules.Register(historian, ReadConfig(projectPath, "historian.json"));
         modules.Register(opc, communications);
+        modules.Register(new ScanCycleCoordinator()); // last, so its first scan reaches every subscriber
 
         Services.Register(engine);
         Services.Register(tags.TagManager);
