@@ -197,6 +197,8 @@ public sealed class OpcServerModule : ModuleBase
                 catch { }
             });
             _tagSubscriptions.Add(sub);
+            if (_tagManager.GetTag(name)?.GetValue() is { } current)
+                _host.WriteTag(name, current);
         }
 
         Trace.WriteLine($"[OpcUaServerModule] Wired {_tagSubscriptions.Count} tag subscription(s) to OPC server");

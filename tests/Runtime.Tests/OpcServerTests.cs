@@ -94,6 +94,16 @@ public class OpcServerTests
     }
 
     [Fact]
+    public void NodesStartWithTheValueTheirTagHolds()
+    {
+        using var project = new TestProject("""[ { "name": "Gain", "dataType": "Float64", "value": 3 } ]""");
+        var (_, opc, endpoint) = Start("\"mode\": \"server\"");
+        using var client = new ClientSession(endpoint, new AnonymousIdentityToken());
+        Assert.Equal(3d, client.ReadValue(Node("Gain")));
+        opc.Stop();
+    }
+
+    [Fact]
     public void NodesStartWithTheDefaultOfTheirDataType()
     {
         using var project = new TestProject(Tags);
