@@ -18,6 +18,7 @@ public sealed class OpcServerModule : ModuleBase
     private string _namespaceUri = "http://norvirel/opcua";
     private List<string> _allowedUserTokens = new() { "Anonymous", "UserName", "Certificate" };
     private List<string> _exposedTags = new();
+    private readonly Dictionary<string, string> _users = new();
     private bool _serverConfigured;
 
     public override string ModuleName => "OpcUaServerModule";
@@ -68,6 +69,14 @@ public sealed class OpcServerModule : ModuleBase
         if (_allowedUserTokens.Count == 0)
             _allowedUserTokens.AddRange(new[] { "Anonymous", "UserName", "Certificate" });
 
+        // UserName sessions are accepted only for these accounts: { "<user name>": "<password>" }.
+        _users.Clear();
+        if (settingsObj["users"] is JsonObject usersObj)
+        {
+            foreach (var (user, password) in usersObj)
+                _users[user] = password?.GetValue<string>() ?? "";
+        }
+
         _exposedTags.Clear();
         if (root["exposedTags"] is JsonArray tagsArr)
         {
@@ -110,7 +119,8 @@ public sealed class OpcServerModule : ModuleBase
                 endpoint: _endpoint,
                 serverName: _serverName,
                 namespaceUri: _namespaceUri,
-                allowedUserTokens: _allowedUserTokens
+                allowedUserTokens: _allowedUserTokens,
+                users: _users
             ).GetAwaiter().GetResult();
 
             WireWriteCallback();
@@ -173,7 +183,8 @@ public sealed class OpcServerModule : ModuleBase
 
         nodeManager.WriteCallback = (tagName, value) =>
         {
-            _tagManager.SetExternalTagValue(tagName, value, TagQuality.Good);
+            if (!_tagManager.SetExternalTagValue(tagName, value, TagQuality.Good))
+                throw new ArgumentException($"Tag '{tagName}' refused the value '{value}'");
         };
     }
 
@@ -194,7 +205,10 @@ public sealed class OpcServerModule : ModuleBase
                 {
                     _host.WriteTag(tagName, value ?? GetDefaultForTag(tagName));
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Trace.TraceError("[OpcUaServerModule] Could not update node of '{0}': {1}", tagName, ex.Message);
+                }
             });
             _tagSubscriptions.Add(sub);
             if (_tagManager.GetTag(name)?.GetValue() is { } current)

@@ -49,6 +49,11 @@ public class OpcServerTests
 
             Assert.Equal(StatusCodes.Good, client.WriteValue(Node("Count"), 42));
             Assert.Equal(42, tags.TagManager.GetTag("Count")!.GetValue());
+
+            // A value the tag refuses is not applied, and the client is told so.
+            Assert.NotEqual(StatusCodes.Good, client.WriteValue(Node("Count"), "abc"));
+            Assert.Equal(42, tags.TagManager.GetTag("Count")!.GetValue());
+            Assert.Equal(42, client.ReadValue(Node("Count")));
         }
         Assert.Equal(0, opc.ConnectedClientCount);
 
@@ -89,6 +94,23 @@ public class OpcServerTests
         Assert.Equal(StatusCodes.BadIdentityTokenRejected, ex.StatusCode);
         Assert.Equal(0, opc.ConnectedClientCount);
         using var anonymous = new ClientSession(endpoint, new AnonymousIdentityToken());
+        Assert.Equal(1, opc.ConnectedClientCount);
+        opc.Stop();
+    }
+
+    [Fact]
+    public void UserNameSessionNeedsAConfiguredUserAndItsPassword()
+    {
+        using var project = new TestProject(Tags);
+        var (_, opc, endpoint) = Start("\"mode\": \"server\", \"users\": { \"operator\": \"s3cret\" }");
+        foreach (var (user, password) in new[] { ("operator", "wrong"), ("intruder", "s3cret") })
+        {
+            var ex = Assert.Throws<ServiceResultException>(() =>
+                new ClientSession(endpoint, new UserNameIdentityToken { UserName = user, DecryptedPassword = password }));
+            Assert.Equal(StatusCodes.BadUserAccessDenied, ex.StatusCode);
+        }
+        Assert.Equal(0, opc.ConnectedClientCount);
+        using var client = new ClientSession(endpoint, new UserNameIdentityToken { UserName = "operator", DecryptedPassword = "s3cret" });
         Assert.Equal(1, opc.ConnectedClientCount);
         opc.Stop();
     }

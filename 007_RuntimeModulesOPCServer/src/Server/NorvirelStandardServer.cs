@@ -12,16 +12,18 @@ public sealed class NorvirelStandardServer : StandardServer
     private TagNodeManager? _tagNodeManager;
     private string _namespaceUri = "http://norvirel/opcua";
     private int _activeSessionCount;
+    private Dictionary<string, string> _users = new();
 
     private readonly ConcurrentBag<ConnectionEvent> _connectionEvents = new();
 
     public TagNodeManager? NodeManager => _tagNodeManager;
     public int ActiveSessionCount => Math.Max(0, _activeSessionCount);
 
-    public void Configure(List<TagDefinition> tagDefinitions, string namespaceUri)
+    public void Configure(List<TagDefinition> tagDefinitions, string namespaceUri, Dictionary<string, string>? users = null)
     {
         _tagDefinitions = tagDefinitions;
         _namespaceUri = namespaceUri;
+        _users = users ?? new();
     }
 
     protected override MasterNodeManager CreateMasterNodeManager(
@@ -74,10 +76,12 @@ public sealed class NorvirelStandardServer : StandardServer
         }
     }
 
-    private static void OnImpersonateUser(object sender, ImpersonateEventArgs e)
+    private void OnImpersonateUser(object sender, ImpersonateEventArgs e)
     {
         if (e.NewIdentity is UserNameIdentityToken usernameToken)
         {
+            if (!_users.TryGetValue(usernameToken.UserName, out var password) || password != usernameToken.DecryptedPassword)
+                throw new ServiceResultException(StatusCodes.BadUserAccessDenied);
             e.Identity = new UserIdentity(usernameToken);
             Trace.TraceInformation("[NorvirelStandardServer] User authenticated: {0}", usernameToken.UserName);
         }

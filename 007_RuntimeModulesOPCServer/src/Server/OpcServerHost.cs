@@ -14,7 +14,7 @@ public sealed class OpcServerHost
     public int ConnectedClientCount => _server?.ActiveSessionCount ?? 0;
 
     public Task StartAsync(List<TagDefinition> tagDefinitions, string endpoint, string serverName,
-        string namespaceUri, List<string> allowedUserTokens)
+        string namespaceUri, List<string> allowedUserTokens, Dictionary<string, string>? users = null)
     {
         Stop();
         var configuration = new ApplicationConfiguration { ApplicationName = serverName };
@@ -26,7 +26,7 @@ public sealed class OpcServerHost
         }
 
         var server = new NorvirelStandardServer();
-        server.Configure(tagDefinitions, namespaceUri);
+        server.Configure(tagDefinitions, namespaceUri, users);
         server.Start(configuration);
         _server = server;
         return Task.CompletedTask;

@@ -216,8 +216,8 @@ public sealed class TagNodeManager : CustomNodeManager2
 
     private NodeValueEventHandler CreateWriteHandler(string tagName)
     {
-        // The written value is passed on to the host and Good is returned, so the node's own value
-        // is set by the server's write handling rather than here.
+        // The written value is passed on to the host. Good lets the server's write handling set the
+        // node's own value; a failed callback returns a Bad status, so the node keeps its value.
         return (ISystemContext context, NodeState node, NumericRange indexRange, QualifiedName dataEncoding,
             ref object value, ref StatusCode statusCode, ref DateTime timestamp) =>
         {
@@ -228,8 +228,9 @@ public sealed class TagNodeManager : CustomNodeManager2
             }
             catch (Exception ex)
             {
-                // Callback failures are logged but the client still receives Good.
+                // The client is told the write failed.
                 Trace.TraceError("[TagNodeManager] Write callback error for '{0}': {1}", tagName, ex.Message);
+                return new ServiceResult(StatusCodes.BadUnexpectedError);
             }
 
             return ServiceResult.Good;

@@ -40,7 +40,8 @@ public sealed class SessionManager(IEnumerable<UserTokenPolicy> allowed)
             throw new ServiceResultException(StatusCodes.BadIdentityTokenRejected);
         }
         var args = new ImpersonateEventArgs(token);
-        ImpersonateUser?.Invoke(this, args);
+        try { ImpersonateUser?.Invoke(this, args); }
+        catch { Close(session); throw; }
         session.Identity = args.Identity ?? new UserIdentity();
         SessionActivated?.Invoke(session, SessionEventReason.Activated);
         return session;

@@ -17,6 +17,8 @@ public static class StatusCodes
     public static readonly StatusCode BadNotWritable = new(0x803B0000);
     public static readonly StatusCode BadIdentityTokenRejected = new(0x80210000);
     public static readonly StatusCode BadSessionNotActivated = new(0x80270000);
+    public static readonly StatusCode BadUserAccessDenied = new(0x801F0000);
+    public static readonly StatusCode BadUnexpectedError = new(0x80010000);
 }
 
 public class ServiceResult(StatusCode code)
@@ -55,6 +57,7 @@ public sealed class AnonymousIdentityToken : UserIdentityToken
 public sealed class UserNameIdentityToken : UserIdentityToken
 {
     public string UserName { get; set; } = "";
+    public string DecryptedPassword { get; set; } = "";
     public override UserTokenType TokenType => UserTokenType.UserName;
 }
 
