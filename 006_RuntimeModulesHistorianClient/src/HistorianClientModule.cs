@@ -42,6 +42,10 @@ namespace Runtime.Modules.HistorianClient
         /// Shared by the remote and export writer threads; clearing it ends both loops.
         /// </summary>
         private volatile bool _writerRunning;
+        /// <summary>
+        /// Cancelled at Stop, so both writers leave their retry waits and requests at once.
+        /// </summary>
+        private CancellationTokenSource _writerStop = new();
         private readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
         private readonly Random _random = new();
         private HttpClient? _exportClient;
@@ -117,6 +121,7 @@ namespace Runtime.Modules.HistorianClient
 
         public override bool Start()
         {
+            _writerStop = new CancellationTokenSource();
             if (IsLocalMode)
             {
                 _localManager!.Start();
@@ -151,14 +156,16 @@ namespace Runtime.Modules.HistorianClient
 
         public override void Stop()
         {
+            _writerStop.Cancel();
             if (IsLocalMode)
             {
                 _localManager!.Stop();
             }
             else
             {
-                // Cleared and signalled so the writer leaves its wait. The join is bounded at 5
-                // seconds, and whatever is still queued is then written to disk.
+                // Cleared and signalled so the writer leaves its wait; a batch it was retrying is
+                // back on the queue when it ends. The join is bounded at 5 seconds, and whatever
+                // is still queued is then written to disk.
                 _writerRunning = false;
                 _writerWake.Set();
                 _remoteWriterThread?.Join(TimeSpan.FromSeconds(5));
@@ -576,9 +583,9 @@ namespace Runtime.Modules.HistorianClient
             // MaxMb below 1 counts as 1; 50 gives 52428800 bytes.
             var maxBytes = Math.Max(1, _runtimeConfig.RemoteService.OfflineBuffer.MaxMb) * 1024L * 1024L;
             using var stream = new FileStream(_offlinePath, FileMode.Create, FileAccess.Write, FileShare.Read);
-            using var writer = new StreamWriter(stream, Encoding.UTF8);
+            using var writer = new StreamWriter(stream, Encoding.UTF8) { AutoFlush = true };
 
-            while (_remoteQueue.TryDequeue(out var sample))
+            while (_remoteQueue.TryPeek(out var sample))
             {
                 var payload = JsonSerializer.Serialize(sample);
                 var payloadBytes = Encoding.UTF8.GetByteCount(payload + "\r\n");
@@ -590,6 +597,7 @@ namespace Runtime.Modules.HistorianClient
                 }
 
                 writer.WriteLine(payload);
+                _remoteQueue.TryDequeue(out _);
             }
         }
 
@@ -625,7 +633,7 @@ namespace Runtime.Modules.HistorianClient
 
                     // Extra pause after all attempts fail, so a service that stays down is not
                     // polled in a tight loop.
-                    Thread.Sleep(ComputeRetryDelay(1));
+                    _writerStop.Token.WaitHandle.WaitOne(ComputeRetryDelay(1));
                 }
             }
         }
@@ -665,7 +673,7 @@ namespace Runtime.Modules.HistorianClient
                     using var content = new StringContent(json, Encoding.UTF8, "application/json");
                     using var req = new HttpRequestMessage(HttpMethod.Post, "api/v1/historian/ingest/batch");
                     req.Content = content;
-                    var response = _httpClient.Send(req);
+                    var response = _httpClient.Send(req, _writerStop.Token);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -677,7 +685,7 @@ namespace Runtime.Modules.HistorianClient
                 }
 
                 // The wait also follows the last failed attempt, before false is returned.
-                Thread.Sleep(ComputeRetryDelay(attempt));
+                _writerStop.Token.WaitHandle.WaitOne(ComputeRetryDelay(attempt));
             }
 
             return false;
@@ -775,7 +783,7 @@ namespace Runtime.Modules.HistorianClient
 
         /// <summary>
         /// Same pattern as the remote writer, but with the export queue, export batch size,
-        /// interval and retry policy.
+        /// interval and retry policy, and a failed batch goes to the dead-letter file instead.
         /// </summary>
         private void ExportWriterLoop()
         {
@@ -799,12 +807,17 @@ namespace Runtime.Modules.HistorianClient
                 {
                     // Counts samples, not batches, once for every failed pass.
                     Interlocked.Add(ref _exportFailed, batch.Count);
-                    foreach (var item in batch)
+                    // A batch the target refused is already in the dead-letter file; only one that
+                    // had no client to send it goes back on the queue.
+                    if (_exportClient is null)
                     {
-                        _exportQueue.Enqueue(item);
+                        foreach (var item in batch)
+                        {
+                            _exportQueue.Enqueue(item);
+                        }
                     }
 
-                    Thread.Sleep(ComputeRetryDelay(1, _runtimeConfig.Export.Retry));
+                    _writerStop.Token.WaitHandle.WaitOne(ComputeRetryDelay(1, _runtimeConfig.Export.Retry));
                 }
             }
         }
@@ -842,7 +855,7 @@ namespace Runtime.Modules.HistorianClient
                     using var content = new StringContent(json, Encoding.UTF8, "application/json");
                     using var req = new HttpRequestMessage(HttpMethod.Post, string.Empty);
                     req.Content = content;
-                    var response = _exportClient.Send(req);
+                    var response = _exportClient.Send(req, _writerStop.Token);
                     if (response.IsSuccessStatusCode)
                     {
                         Interlocked.Add(ref _exportSent, batch.Count);
@@ -854,7 +867,7 @@ namespace Runtime.Modules.HistorianClient
                 {
                 }
 
-                Thread.Sleep(ComputeRetryDelay(attempt, _runtimeConfig.Export.Retry));
+                _writerStop.Token.WaitHandle.WaitOne(ComputeRetryDelay(attempt, _runtimeConfig.Export.Retry));
             }
 
             foreach (var sample in batch)

@@ -33,7 +33,7 @@ public class HistorianTests
 
     private static JsonObject Remote(int port, string offlinePath) => JsonNode.Parse($$"""
         { "mode": "remote", "remoteService": { "baseUrl": "http://localhost:{{port}}", "flushIntervalMs": 250,
-          "retry": { "maxAttempts": 1, "baseDelayMs": 10, "maxDelayMs": 10, "jitter": false },
+          "retry": { "maxAttempts": 2, "baseDelayMs": 10000, "maxDelayMs": 10000, "jitter": false },
           "offlineBuffer": { "path": "{{offlinePath}}" } } }
         """)!.AsObject();
 
@@ -75,10 +75,13 @@ public class HistorianTests
         int port = TestProject.FreePort();
         var offline = Path.Combine(project.Path, "offline.jsonl");
 
+        // Stopped while the batch waits out its retry backoff: it still reaches the buffer, at once.
         var (tm, down) = Run(Remote(port, offline));
         tm.SetExternalTagValue("Level", 7.0);
         Thread.Sleep(100);
+        var stopping = System.Diagnostics.Stopwatch.StartNew();
         ExecutionEngine.Instance.ModuleManager.Clear();
+        Assert.InRange(stopping.ElapsedMilliseconds, 0, 2000);
         Assert.Contains("Level", File.ReadAllText(offline));
         Assert.Empty(down.QueryTagValues("Level", Now - 60_000, Now + 60_000));
 
@@ -161,7 +164,8 @@ public class HistorianTests
         tm.SetExternalTagValue("Level", 4.0);
         target.Next();
         for (int i = 0; i < 100 && !File.Exists(dlq); i++) Thread.Sleep(20);
-        var line = File.ReadLines(dlq).First();
+        ExecutionEngine.Instance.ModuleManager.StopAll();
+        var line = Assert.Single(File.ReadLines(dlq));
         Assert.Equal(4.0, JsonNode.Parse(line)!["Value"]!.GetValue<double>());
     }
 
