@@ -2,8 +2,8 @@
  * Runs an SDK model on a positional list of float values and returns floats keyed by output tag.
  * The constructor fixes the input order from the input mappings and collects the distinct output
  * tags. PredictMany builds a name-to-value dictionary, calls the model synchronously, and then
- * either converts the whole result or extracts one value per output mapping. Predict picks the
- * primary tag's value from PredictMany's result. ConvertResultToFloat and TryParseFloat turn
+ * either converts the whole result or extracts one value per output mapping; a model that throws
+ * fails the call. Predict picks the primary tag's value from PredictMany's result. ConvertResultToFloat and TryParseFloat turn
  * whatever object comes back into a float, yielding 0 when nothing can be read.
  */
 using System;
@@ -96,7 +96,7 @@ namespace Runtime.Modules.Models
         {
             var outputs = PredictMany(inputValues);
             // An empty primary tag skips the lookup. A missing tag returns the first value, and an
-            // empty dictionary, as after a model failure, gives 0.
+            // empty dictionary gives 0.
             if (_primaryOutputTagName.Length > 0 && outputs.TryGetValue(_primaryOutputTagName, out var v))
                 return v;
             return outputs.Values.FirstOrDefault();
@@ -125,13 +125,13 @@ namespace Runtime.Modules.Models
             object result;
             try
             {
-                // Blocks on the asynchronous call; any exception from the model yields an empty
-                // dictionary rather than propagating.
+                // Blocks on the asynchronous call; an exception from the model reaches the caller,
+                // naming the model.
                 result = _model.PredictAsync(inputs, _savedModelPath).GetAwaiter().GetResult();
             }
-            catch
+            catch (Exception ex)
             {
-                return new Dictionary<string, float>();
+                throw new InvalidOperationException($"Model '{ModelId}' prediction failed: {ex.Message}", ex);
             }
 
             // если нет маппингов или выход один - используем простую конвертацию

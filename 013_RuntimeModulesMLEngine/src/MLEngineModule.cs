@@ -104,7 +104,8 @@ namespace Runtime.Modules.MLEngine
 
         /// <summary>
         /// Runs each model whose interval has passed (or that never ran): the input tags' values,
-        /// as floats in InputTagNames order, go to PredictMany and each output to its tag.
+        /// as floats in InputTagNames order, go to PredictMany and each output to its tag. A model
+        /// that fails is reported and the others still run.
         /// </summary>
         public void RunTimeSeriesModelsIfDue(DateTime utcNow)
         {
@@ -113,8 +114,15 @@ namespace Runtime.Modules.MLEngine
                 if (m.LastRun is { } last && (utcNow - last).TotalMilliseconds < m.IntervalMs) continue;
                 m.LastRun = utcNow;
                 var inputs = m.Adapter.InputTagNames.Select(n => ToFloat(_tagManager?.GetTag(n)?.GetValue())).ToList();
-                foreach (var (tagName, value) in m.Adapter.PredictMany(inputs))
-                    _tagManager?.SetExternalTagValue(tagName, value);
+                try
+                {
+                    foreach (var (tagName, value) in m.Adapter.PredictMany(inputs))
+                        _tagManager?.SetExternalTagValue(tagName, value);
+                }
+                catch (Exception ex)
+                {
+                    RaiseError("MLEngine: " + ex.Message);
+                }
             }
         }
 

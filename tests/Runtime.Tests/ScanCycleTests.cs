@@ -19,7 +19,20 @@ public class ScanCycleTests
           { "name": "Scaled", "dataType": "Float32" } ]
         """;
 
-    // A model that cannot load, then the example with its inputs listed out of the tags' order.
+    /// <summary>A model whose saved model file is missing, so every prediction throws.</summary>
+    public sealed class MissingFileModel : ML.SDK.Models.IModel
+    {
+        public string Name => "MissingFile";
+        public IReadOnlyList<ML.SDK.Models.OutputMapping> OutputMappings { get; } = [];
+        public Task Initialize(ML.SDK.Models.IModelContext context, IReadOnlyDictionary<string, object> inputData) => Task.CompletedTask;
+        public Task Train() => Task.CompletedTask;
+        public async Task<object> PredictAsync(IReadOnlyDictionary<string, object> inputData, string? outputName = null) =>
+            await File.ReadAllTextAsync(outputName!);
+        public void Dispose() { }
+    }
+
+    // A model that cannot load, one whose predictions fail, then the example with its inputs
+    // listed out of the tags' order.
     private static TestProject NewProject(string schedules, int modelIntervalMs)
     {
         var project = new TestProject(Tags);
@@ -30,6 +43,9 @@ public class ScanCycleTests
         project.Write("models.json", $$"""
             { "models": [
               { "id": "broken", "assemblyPath": "models/Missing.dll", "typeName": "X.Y" },
+              { "id": "failing", "assemblyPath": "{{typeof(MissingFileModel).Assembly.Location}}",
+                "typeName": "{{typeof(MissingFileModel).FullName}}", "savedModelPath": "models/missing.model",
+                "outputs": [ { "outputName": "mode", "dataSourceName": "Mode" } ] },
               { "id": "linear", "assemblyPath": "models/ML.SDK.Models.Example.dll", "typeName": "ML.SDK.Models.Example.LinearModel",
                 "intervalMs": {{modelIntervalMs}},
                 "inputs": [ { "inputName": "offset", "dataSourceName": "Offset" }, { "inputName": "value", "dataSourceName": "Raw" },
@@ -137,6 +153,7 @@ public class ScanCycleTests
         tm.SetExternalTagValue("Raw", 10);
         ml.RunTimeSeriesModelsIfDue(t0);
         Assert.Equal(21f, tm.GetTag("Scaled")!.GetValue());
+        Assert.Contains("'failing'", ml.LastError);
         tm.SetExternalTagValue("Raw", 20);
         ml.RunTimeSeriesModelsIfDue(t0.AddMilliseconds(999));
         Assert.Equal(21f, tm.GetTag("Scaled")!.GetValue());
