@@ -59,6 +59,7 @@ namespace Runtime.Modules.Messaging
             // Settings are cleared here so that a key missing from a new config cannot keep its
             // value from an earlier one.
             DisconnectAndClearSubscriptions();
+            SetRunning(false);
             _managerEnabled = false;
             _brokerHost = string.Empty;
             _brokerPort = 1883;
@@ -286,8 +287,10 @@ namespace Runtime.Modules.Messaging
                     .WithRetainFlag(false)
                     .Build();
                 // The returned task is not awaited, so the tag callback does not wait for the
-                // broker's acknowledgement.
-                client.PublishAsync(message, CancellationToken.None);
+                // broker's acknowledgement; a later failure is logged when the task faults.
+                client.PublishAsync(message, CancellationToken.None).ContinueWith(
+                    t => Trace.WriteLine($"[MessagingModule] Publish failed for '{name}': {t.Exception?.GetBaseException().Message}"),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
