@@ -31,9 +31,9 @@ namespace Runtime.Modules.ApiGateway
         private string _apiKey = string.Empty;
         private bool _enableCors;
 
-        public void SetTagManager(TagManager? o) => _tagManager = o;
+        public void SetTagManager(TagManager? tagManager) => _tagManager = tagManager;
 
-        public override bool Initialize(JsonObject? o = null)
+        public override bool Initialize(JsonObject? config = null)
         {
             StopListener();
             _restEnabled = false;
@@ -41,7 +41,7 @@ namespace Runtime.Modules.ApiGateway
             _apiKey = string.Empty;
             _enableCors = false;
 
-            JsonObject? api = o?["api_gateway"] as JsonObject;
+            JsonObject? api = config?["api_gateway"] as JsonObject;
             if (api == null)
             {
                 SetStatus("Disabled (no api_gateway in communications.json)");

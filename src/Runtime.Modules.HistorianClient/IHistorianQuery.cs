@@ -14,12 +14,12 @@ public interface IHistorianQuery
     /// Returns: Timestamp, Value, Quality
     /// </summary>
     /// <param name="tagName">Tag path.</param>
-    /// <param name="startTicks">Range start ticks.</param>
-    /// <param name="endTicks">Range end ticks.</param>
-    /// <param name="maxPoints">Optional max point count.</param>
+    /// <param name="startTimeMs">Range start, Unix milliseconds.</param>
+    /// <param name="endTimeMs">Range end, Unix milliseconds.</param>
+    /// <param name="maxRows">Optional max row count.</param>
     IReadOnlyList<(DateTime Timestamp, object? Value, int Quality)> QueryTagValues(
         string tagName,
-        long startTicks,
-        long endTicks,
-        int maxPoints = 0);
+        long startTimeMs,
+        long endTimeMs,
+        int maxRows = 0);
 }

@@ -72,7 +72,7 @@ namespace Runtime.Modules.Messaging
             // A missing config or section means the module is off, which is not an error, so it
             // returns true.
             if (config is null
-                || config["messaging_manager"] is not System.Text.Json.Nodes.JsonObject man)
+                || config["messaging_manager"] is not System.Text.Json.Nodes.JsonObject messagingManager)
             {
                 SetStatus("Disabled (no messaging_manager in communications.json)");
                 RaiseInitialized();
@@ -81,11 +81,11 @@ namespace Runtime.Modules.Messaging
 
             // A key whose JSON kind does not match makes GetValue throw instead of falling back to
             // the default.
-            _managerEnabled = man["enabled"]?.GetValue<bool>() ?? false;
+            _managerEnabled = messagingManager["enabled"]?.GetValue<bool>() ?? false;
 
             // Without an mqtt section the host stays empty, which fails the check below when the
             // module is enabled.
-            if (man["mqtt"] is System.Text.Json.Nodes.JsonObject mqtt)
+            if (messagingManager["mqtt"] is System.Text.Json.Nodes.JsonObject mqtt)
             {
                 _brokerHost = mqtt["brokerHost"]?.GetValue<string>() ?? string.Empty;
                 _brokerPort = mqtt["brokerPort"]?.GetValue<int>() ?? 1883;
@@ -95,8 +95,8 @@ namespace Runtime.Modules.Messaging
                 _password = mqtt["password"]?.GetValue<string>() ?? string.Empty;
             }
 
-            if (man["sparkplug"] is System.Text.Json.Nodes.JsonObject sp)
-                _sparkplugEnabled = sp["enabled"]?.GetValue<bool>() ?? false;
+            if (messagingManager["sparkplug"] is System.Text.Json.Nodes.JsonObject sparkplug)
+                _sparkplugEnabled = sparkplug["enabled"]?.GetValue<bool>() ?? false;
 
             if (!_managerEnabled)
             {

@@ -254,13 +254,13 @@ public sealed class OpcServerModule : ModuleBase
             var typeName = obj["type"]?.GetValue<string>() ?? "";
             if (!IsOpcUaType(typeName)) continue;
 
-            var settings = (obj["settings"] as JsonObject
+            var mode = (obj["settings"] as JsonObject
                          ?? obj["config"] as JsonObject
                          ?? obj)["mode"]?.GetValue<string>()
                         ?? obj["mode"]?.GetValue<string>()
                         ?? "client";
 
-            if (settings.Equals("server", StringComparison.OrdinalIgnoreCase))
+            if (mode.Equals("server", StringComparison.OrdinalIgnoreCase))
                 return obj;
         }
         return null;

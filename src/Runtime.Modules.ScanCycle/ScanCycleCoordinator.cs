@@ -85,13 +85,13 @@ namespace Runtime.Modules.ScanCycle
                 var tickId = ++_tickId;
                 var sw = Stopwatch.StartNew();
 
-                var simNow = DateTime.Now;
+                var localNow = DateTime.Now;
                 var utcNow = DateTime.UtcNow;
 
-                var ee = ExecutionEngine.ExecutionEngine.Instance;
-                var tagsModule = ee.ModuleManager.GetModule("TagsModule") as TagsModule;
-                var scheduler = ee.ModuleManager.GetModule("SchedulerModule") as SchedulerModule;
-                var ml = ee.ModuleManager.GetModule("MLEngine") as MLEngineModule;
+                var engine = ExecutionEngine.ExecutionEngine.Instance;
+                var tagsModule = engine.ModuleManager.GetModule("TagsModule") as TagsModule;
+                var scheduler = engine.ModuleManager.GetModule("SchedulerModule") as SchedulerModule;
+                var ml = engine.ModuleManager.GetModule("MLEngine") as MLEngineModule;
 
                 var tm = tagsModule?.TagManager;
                 if (tm != null) tm.BeginScanTick(tickId);
@@ -101,7 +101,7 @@ namespace Runtime.Modules.ScanCycle
                     tagsModule?.TagIOHandler.ReadAllTags();
 
                     // 2) Schedules (publishes al TagsModule)
-                    scheduler?.ScheduleManager.CheckSchedulesOnce(simNow);
+                    scheduler?.ScheduleManager.CheckSchedulesOnce(localNow);
 
                     // 3) ML
                     ml?.RunTimeSeriesModelsIfDue(utcNow);
