@@ -163,20 +163,19 @@ namespace Runtime.Modules.ApiGateway
                 }
 
                 if (ctx == null) continue;
-                var ctxRef = ctx;
                 _ = Task.Run(() =>
                 {
                     try
                     {
-                        ProcessRequest(ctxRef);
+                        ProcessRequest(ctx);
                     }
                     catch (Exception ex)
                     {
                         Trace.WriteLine("[ApiGatewayModule] Request error: " + ex.Message);
                         try
                         {
-                            ctxRef.Response.StatusCode = 500;
-                            ctxRef.Response.Close();
+                            ctx.Response.StatusCode = 500;
+                            ctx.Response.Close();
                         }
                         catch { }
                     }
@@ -230,7 +229,7 @@ namespace Runtime.Modules.ApiGateway
             const string prefix = "/api/v1/tags/";
             if (path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
-                string name = Uri.UnescapeDataString(path.Substring(prefix.Length, path.Length - prefix.Length));
+                string name = Uri.UnescapeDataString(path.Substring(prefix.Length));
                 if (string.IsNullOrEmpty(name))
                 {
                     WriteJson(res, 404, new JsonObject { ["error"] = "Tag name required" });
@@ -355,8 +354,7 @@ namespace Runtime.Modules.ApiGateway
                 return;
             }
 
-            bool ok = tm.SetExternalTagValue(name, newValue);
-            if (!ok)
+            if (!tm.SetExternalTagValue(name, newValue))
             {
                 WriteJson(res, 500, new JsonObject { ["error"] = "Update failed" });
                 return;

@@ -91,7 +91,7 @@ namespace Runtime.Modules.HistorianClient
         public override bool Initialize(JsonObject? config = null)
         {
             _runtimeConfig = ParseRuntimeConfig(config);
-            var tagsModule = ExecutionEngine.ExecutionEngine.Instance.ModuleManager.GetModule("TagsModule") as TagsEngine.TagsModule;
+            var tagsModule = ExecutionEngine.ExecutionEngine.Instance.ModuleManager.GetModule("TagsModule") as TagsModule;
             _tagManager = tagsModule?.TagManager;
 
             if (IsLocalMode)
@@ -99,7 +99,7 @@ namespace Runtime.Modules.HistorianClient
                 // Cloned so the storage path added below does not change the caller's config.
                 var localConfig = config?.DeepClone() as JsonObject ?? new JsonObject();
                 PrepareLocalSqlitePath(localConfig);
-                _localManager!.Initialize(localConfig);
+                _localManager.Initialize(localConfig);
                 _localManager.LoadTagConfigurations();
             }
             else
@@ -124,7 +124,7 @@ namespace Runtime.Modules.HistorianClient
             _writerStop = new CancellationTokenSource();
             if (IsLocalMode)
             {
-                _localManager!.Start();
+                _localManager.Start();
             }
             else
             {
@@ -159,7 +159,7 @@ namespace Runtime.Modules.HistorianClient
             _writerStop.Cancel();
             if (IsLocalMode)
             {
-                _localManager!.Stop();
+                _localManager.Stop();
             }
             else
             {
@@ -196,7 +196,7 @@ namespace Runtime.Modules.HistorianClient
         {
             if (IsLocalMode)
             {
-                return _localManager!.QueryTagValues(tagName, startTimeMs, endTimeMs, maxRows);
+                return _localManager.QueryTagValues(tagName, startTimeMs, endTimeMs, maxRows);
             }
 
             if (_httpClient is null)
@@ -246,7 +246,7 @@ namespace Runtime.Modules.HistorianClient
         {
             if (IsLocalMode)
             {
-                _localManager!.RecordTagValue(tagName, value, (int)quality);
+                _localManager.RecordTagValue(tagName, value, (int)quality);
             }
 
             // Tags without a source link still get a sample; key and alias fall back to the tag
@@ -520,10 +520,9 @@ namespace Runtime.Modules.HistorianClient
             }
             else
             {
-                var basePath = AppContext.BaseDirectory;
                 // Relative paths are resolved against the application directory, and forward
                 // slashes are turned into the platform separator.
-                _offlinePath = Path.Combine(basePath, pathValue.Replace('/', Path.DirectorySeparatorChar));
+                _offlinePath = Path.Combine(AppContext.BaseDirectory, pathValue.Replace('/', Path.DirectorySeparatorChar));
             }
 
             var dir = Path.GetDirectoryName(_offlinePath);
@@ -545,8 +544,7 @@ namespace Runtime.Modules.HistorianClient
                 return;
             }
 
-            var lines = File.ReadLines(_offlinePath);
-            foreach (var line in lines)
+            foreach (var line in File.ReadLines(_offlinePath))
             {
                 if (string.IsNullOrWhiteSpace(line))
                 {
@@ -621,8 +619,7 @@ namespace Runtime.Modules.HistorianClient
                     continue;
                 }
 
-                var success = TryPostBatch(batch);
-                if (!success)
+                if (!TryPostBatch(batch))
                 {
                     foreach (var item in batch)
                     {
@@ -802,8 +799,7 @@ namespace Runtime.Modules.HistorianClient
                     continue;
                 }
 
-                var success = TryExportBatch(batch);
-                if (!success)
+                if (!TryExportBatch(batch))
                 {
                     // Counts samples, not batches, once for every failed pass.
                     Interlocked.Add(ref _exportFailed, batch.Count);

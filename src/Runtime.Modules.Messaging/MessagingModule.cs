@@ -17,6 +17,7 @@ using Runtime.Modules.ExecutionEngine;
 using Runtime.Modules.TagsEngine;
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Runtime.Modules.Messaging
 {
@@ -40,7 +41,7 @@ namespace Runtime.Modules.Messaging
         private IMqttClient? _mqttClient;
 
         private string _brokerHost = string.Empty;
-        private int _brokerPort = 1883;
+        private int _brokerPort = MqttPorts.Default;
         private string _username = string.Empty;
         private string _password = string.Empty;
         private string _clientId = string.Empty;
@@ -54,7 +55,7 @@ namespace Runtime.Modules.Messaging
 
         public void SetTagManager(TagManager manager) => _tagManager = manager;
 
-        public override bool Initialize(System.Text.Json.Nodes.JsonObject? config = null)
+        public override bool Initialize(JsonObject? config = null)
         {
             // Settings are cleared here so that a key missing from a new config cannot keep its
             // value from an earlier one.
@@ -62,7 +63,7 @@ namespace Runtime.Modules.Messaging
             SetRunning(false);
             _managerEnabled = false;
             _brokerHost = string.Empty;
-            _brokerPort = 1883;
+            _brokerPort = MqttPorts.Default;
             _useTls = false;
             _username = string.Empty;
             _password = string.Empty;
@@ -72,7 +73,7 @@ namespace Runtime.Modules.Messaging
             // A missing config or section means the module is off, which is not an error, so it
             // returns true.
             if (config is null
-                || config["messaging_manager"] is not System.Text.Json.Nodes.JsonObject messagingManager)
+                || config["messaging_manager"] is not JsonObject messagingManager)
             {
                 SetStatus("Disabled (no messaging_manager in communications.json)");
                 RaiseInitialized();
@@ -85,17 +86,17 @@ namespace Runtime.Modules.Messaging
 
             // Without an mqtt section the host stays empty, which fails the check below when the
             // module is enabled.
-            if (messagingManager["mqtt"] is System.Text.Json.Nodes.JsonObject mqtt)
+            if (messagingManager["mqtt"] is JsonObject mqtt)
             {
                 _brokerHost = mqtt["brokerHost"]?.GetValue<string>() ?? string.Empty;
-                _brokerPort = mqtt["brokerPort"]?.GetValue<int>() ?? 1883;
+                _brokerPort = mqtt["brokerPort"]?.GetValue<int>() ?? MqttPorts.Default;
                 _useTls = mqtt["useTls"]?.GetValue<bool>() ?? false;
                 _clientId = mqtt["clientId"]?.GetValue<string>() ?? string.Empty;
                 _username = mqtt["username"]?.GetValue<string>() ?? string.Empty;
                 _password = mqtt["password"]?.GetValue<string>() ?? string.Empty;
             }
 
-            if (messagingManager["sparkplug"] is System.Text.Json.Nodes.JsonObject sparkplug)
+            if (messagingManager["sparkplug"] is JsonObject sparkplug)
                 _sparkplugEnabled = sparkplug["enabled"]?.GetValue<bool>() ?? false;
 
             if (!_managerEnabled)
@@ -256,10 +257,9 @@ namespace Runtime.Modules.Messaging
                 // Only the names returned at this call get a subscription.
                 foreach (var name in tagManager.GetTagNames())
                 {
-                    var checkedName = name;
                     TagSubscription sub =
-                        tagManager.Subscribe(checkedName, (_, value, quality) =>
-                            OnTagValueForMqtt(checkedName, value, quality));
+                        tagManager.Subscribe(name, (_, value, quality) =>
+                            OnTagValueForMqtt(name, value, quality));
                     _tagSubscriptions.Add(sub);
                 }
             }

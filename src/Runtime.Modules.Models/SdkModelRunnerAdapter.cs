@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using ML.SDK.Models;
 
 namespace Runtime.Modules.Models
 {
@@ -21,7 +22,7 @@ namespace Runtime.Modules.Models
     /// </summary>
     public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
     {
-        private readonly global::ML.SDK.Models.IModel _model;
+        private readonly IModel _model;
         private readonly string? _savedModelPath;
         /// <summary>
         /// Tags in first-seen mapping order; value i passed to PredictMany belongs to the tag at
@@ -34,7 +35,7 @@ namespace Runtime.Modules.Models
         /// </summary>
         private readonly Dictionary<string, string> _tagToInputName;
         private readonly string? _outputPropertyName;
-        private readonly List<global::ML.SDK.Models.OutputMapping> _outputMappings;
+        private readonly List<OutputMapping> _outputMappings;
         /// <summary>
         /// Distinct non-blank output tags; when this holds at most one entry, PredictMany converts
         /// the whole result instead of extracting per mapping.
@@ -50,9 +51,9 @@ namespace Runtime.Modules.Models
 
         public SdkModelRunnerAdapter(
             string id,
-            global::ML.SDK.Models.IModel model,
-            IEnumerable<global::ML.SDK.Models.InputMapping> inputMappings,
-            IEnumerable<global::ML.SDK.Models.OutputMapping> outputMappings,
+            IModel model,
+            IEnumerable<InputMapping> inputMappings,
+            IEnumerable<OutputMapping> outputMappings,
             string? savedModelPath = null,
             string? outputPropertyName = null)
         {
@@ -63,7 +64,7 @@ namespace Runtime.Modules.Models
 
             _inputTagNames = new List<string>();
             _tagToInputName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            _outputMappings = (outputMappings?.ToList() ?? new List<global::ML.SDK.Models.OutputMapping>());
+            _outputMappings = outputMappings?.ToList() ?? new List<OutputMapping>();
             _outputTagNames = _outputMappings
                 .Select(m => m.DataSourceName)
                 .Where(n => !string.IsNullOrWhiteSpace(n))
@@ -159,8 +160,7 @@ namespace Runtime.Modules.Models
                 if (string.IsNullOrWhiteSpace(m.OutputName) || string.IsNullOrWhiteSpace(m.DataSourceName))
                     continue;
 
-                var extractedValue = ExtractOutputValue(result, m.OutputName);
-                mapped[m.DataSourceName] = extractedValue;
+                mapped[m.DataSourceName] = ExtractOutputValue(result, m.OutputName);
             }
 
             return mapped;
@@ -232,8 +232,7 @@ namespace Runtime.Modules.Models
             // mappings fall through to the last line and get the same value.
             if (property != null)
             {
-                var propValue = property.GetValue(result);
-                return ConvertResultToFloat(propValue);
+                return ConvertResultToFloat(property.GetValue(result));
             }
 
             // fallback: пробуем конвертировать весь результат

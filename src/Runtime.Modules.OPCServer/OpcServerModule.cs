@@ -230,15 +230,15 @@ public sealed class OpcServerModule : ModuleBase
         var tag = _tagManager?.GetTag(tagName);
         return tag?.DataType?.ToLowerInvariant() switch
         {
-            "bit" or "bool" or "boolean"   => (object)false,
-            "float32" or "float"           => (object)0f,
-            "float64" or "double"          => (object)0d,
-            "int16"                        => (object)(short)0,
-            "int32"                        => (object)(int)0,
-            "uint16"                       => (object)(ushort)0,
-            "uint32"                       => (object)(uint)0,
-            "string"                       => (object)"",
-            _                              => (object)0f,
+            "bit" or "bool" or "boolean"   => false,
+            "float32" or "float"           => 0f,
+            "float64" or "double"          => 0d,
+            "int16"                        => (short)0,
+            "int32"                        => 0,
+            "uint16"                       => (ushort)0,
+            "uint32"                       => (uint)0,
+            "string"                       => "",
+            _                              => 0f,
         };
     }
 

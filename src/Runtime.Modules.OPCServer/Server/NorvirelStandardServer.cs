@@ -40,7 +40,7 @@ public sealed class NorvirelStandardServer : StandardServer
 
     protected override ServerProperties LoadServerProperties()
     {
-        var properties = new ServerProperties
+        return new ServerProperties
         {
             ManufacturerName = "Norvirel",
             ProductName      = "Norvirel OPC UA Server",
@@ -49,7 +49,6 @@ public sealed class NorvirelStandardServer : StandardServer
             BuildNumber      = Utils.GetAssemblyBuildNumber(),
             BuildDate        = Utils.GetAssemblyTimestamp()
         };
-        return properties;
     }
 
     protected override void OnServerStarting(ApplicationConfiguration configuration)
